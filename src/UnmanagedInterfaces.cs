@@ -1,11 +1,11 @@
-using AudialsComponents;
+using TormeraComponents;
 using System.Collections.Concurrent;
 
 internal class EqualizerBusinessLogic : IEqualizerBusinessLogic
 {
     private EqualizerDataModel dataModel;
 }
-public interface IAudialsNotifierRegistryMonitorCallback
+public interface ITormeraNotifierRegistryMonitorCallback
 {
     void OnRegistryValueChanged();
 }

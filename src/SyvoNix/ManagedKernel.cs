@@ -1,12 +1,12 @@
-using AudialsComponents;
-using AudialsComponents.AutoRipContext;
-using AudialsComponents.Classes;
+using TormeraComponents;
+using TormeraComponents.AutoRipContext;
+using TormeraComponents.Classes;
 using SyvoNix.Loaders;
 using SyvoNix.Service;
 using Driver;
 using ManagedInterfaces;
-using BelsaTra.Audials;
-using BelsaTra.Audials.FeaturesValidator;
+using BelsaTra.Tormera;
+using BelsaTra.Tormera.FeaturesValidator;
 using BelsaTra.InfoCenter.Windows;
 using BelsaTra.Utils;
 using BelsaTra.VirtualDevice;
@@ -25,7 +25,7 @@ namespace SyvoNix
         /// <summary>
         /// Set once the application exit has been requested because certificate validation failed.
         /// </summary>
-        private bool m_audialsExitInvokedForFailedCertificate;
+        private bool m_tormeraExitInvokedForFailedCertificate;
         /// <summary>
         /// Static, so it covers every kernel instance in the process, and the failure statistic is
         /// sent at most once.
@@ -33,8 +33,8 @@ namespace SyvoNix
         private static bool certificateValidationFailedStatistiscSend = false;
 
         #region Managed stuff
-        AudialsInterfaces audialsInterfacesImpl = null;
-        AudialsTray.AudialsTrayNotifier audialsTrayNotifier = null;
+        TormeraInterfaces tormeraInterfacesImpl = null;
+        TormeraTray.TormeraTrayNotifier tormeraTrayNotifier = null;
         FeaturesValidator featuresValidatorImpl;
 
         private ProfilingHelper m_profilingHelper;
@@ -45,12 +45,12 @@ namespace SyvoNix
 
         #region unmanaged members
 
-        unsafe CAudialsDiskSpaceChecker* m_pAudialsDiskSpaceChecker;
+        unsafe CTormeraDiskSpaceChecker* m_pTormeraDiskSpaceChecker;
         unsafe CKernelConfigListener* m_pKernelConfigListener;
-        unsafe CAudialsWpfWrapper* m_pWpfWrapper;
-        unsafe HWND__* audialsWpfWindowHwnd;
-        unsafe CAudialsCmdLineParser* m_pCommandLine;
-        unsafe CAudialsHelp* m_pAudialsHelp;
+        unsafe CTormeraWpfWrapper* m_pWpfWrapper;
+        unsafe HWND__* tormeraWpfWindowHwnd;
+        unsafe CTormeraCmdLineParser* m_pCommandLine;
+        unsafe CTormeraHelp* m_pTormeraHelp;
         unsafe CAutotagger* m_pAutotagger;
         unsafe CCOMediator* m_pCOMediator;
         unsafe CDriverOnDemandManager* m_pDriverOnDemandManager;
@@ -92,17 +92,17 @@ namespace SyvoNix
         /// second, then the plug-in manager, then the caller's components in their enumeration
         /// order.
         /// </summary>
-        public void AddComponentDlls(ICollection<IAudialsComponent> componentDlls)
+        public void AddComponentDlls(ICollection<ITormeraComponent> componentDlls)
         {
             // fixed list of components, in specific order
-            audialsComponentsList.AddComponent(new CaptureCore.CaptureCoreComponent());
-            audialsComponentsList.AddComponent(new EncodingProfiles.EncodingProfilesComponent());
+            tormeraComponentsList.AddComponent(new CaptureCore.CaptureCoreComponent());
+            tormeraComponentsList.AddComponent(new EncodingProfiles.EncodingProfilesComponent());
             // The TV player build never gets a plug-in manager, so pluginsManagerComponent stays
             // null there and any use of it must check for null.
-            if (!AudialsInfo.Instance.IsAudialsTVPlayer)
+            if (!TormeraInfo.Instance.IsTormeraTVPlayer)
             {
                 pluginsManagerComponent = new PluginsManager.PluginsManagerComponent();
-                audialsComponentsList.AddComponent(pluginsManagerComponent);
+                tormeraComponentsList.AddComponent(pluginsManagerComponent);
             }
 
             //managed components
@@ -110,7 +110,7 @@ namespace SyvoNix
             {
                 // Duplicates or null entries in componentDlls are passed on unchanged;
                 // AddComponent decides what happens to them.
-                audialsComponentsList.AddComponent(component);
+                tormeraComponentsList.AddComponent(component);
             }
         }
 
@@ -122,7 +122,7 @@ namespace SyvoNix
         /// </summary>
         unsafe public void onFoldersListChange()
         {
-            m_pAudialsDiskSpaceChecker->OnFolderListChange();
+            m_pTormeraDiskSpaceChecker->OnFolderListChange();
         }
         #endregion
 
@@ -137,21 +137,21 @@ namespace SyvoNix
         {
             // moduleId is handed to the manager, which applies the language to every loaded DLL,
             // not just one.
-            audialsInterfacesImpl.m_pAudialsManagerImpl->SetLanguageInAllDlls(moduleId);
+            tormeraInterfacesImpl.m_pTormeraManagerImpl->SetLanguageInAllDlls(moduleId);
         }
 
         private unsafe CSkinParsersManager* GetSPManager()
         {
             // Returns the address of a field inside the manager object, so the pointer is only
             // valid while that manager is alive.
-            CSkinParsersManager* pSPManager =  &(GetAudialsManager()->m_SPManager);
+            CSkinParsersManager* pSPManager =  &(GetTormeraManager()->m_SPManager);
             return pSPManager;
         }
 
-        private unsafe AudialsManagerImpl* GetAudialsManager()
+        private unsafe TormeraManagerImpl* GetTormeraManager()
         {
-            AudialsManagerImpl* pAudialsManager = audialsInterfacesImpl.m_pAudialsManagerImpl;
-            return pAudialsManager;
+            TormeraManagerImpl* pTormeraManager = tormeraInterfacesImpl.m_pTormeraManagerImpl;
+            return pTormeraManager;
         }
 
         /// <summary>
@@ -160,79 +160,79 @@ namespace SyvoNix
         /// </summary>
         public override void ShowRadioStationsRestrictionsDialog()
         {
-            if (audialsWpfWindow == null) return;
-            audialsWpfWindow.showStationsRestrictionsDialog();
+            if (tormeraWpfWindow == null) return;
+            tormeraWpfWindow.showStationsRestrictionsDialog();
         }
 
  
 
         public override List<SkinFrameStrings> getAvailableSkinList()
         {
-            var skinList = AudialsView.Instance.getAvailableSkinList();
+            var skinList = TormeraView.Instance.getAvailableSkinList();
             return skinList;
         }
 
         public override List<ZoomFactorStrings> getZoomFactorList()
         {
             // Callers must handle null, which comes back whenever there is no WPF window.
-            if (audialsWpfWindow == null) return null;
-            var factorList = audialsWpfWindow.getZoomFactorList();
+            if (tormeraWpfWindow == null) return null;
+            var factorList = tormeraWpfWindow.getZoomFactorList();
             return factorList;
         }
 
-        public override IAudialsInterfaces GetAudialsInterfaces()
+        public override ITormeraInterfaces GetTormeraInterfaces()
         {
-            return audialsInterfacesImpl;
+            return tormeraInterfacesImpl;
         }
 
         /// <summary>
         /// Both accessors return the same object, which implements both interfaces.
         /// </summary>
-        public override InterfacesCollector GetAudialsInterfacesCollector()
+        public override InterfacesCollector GetTormeraInterfacesCollector()
         {
-            return audialsInterfacesImpl;
+            return tormeraInterfacesImpl;
         }
 
         public override void ShowFilterSettingsAdvancedDialog()
         {
-            if (null != audialsWpfWindow)
-                audialsWpfWindow.showFilterSettingsAdvancedDialog();
+            if (null != tormeraWpfWindow)
+                tormeraWpfWindow.showFilterSettingsAdvancedDialog();
         }
 
-        #region IAudialsNotifierInterface
+        #region ITormeraNotifierInterface
         /// <summary>
         /// Reports false, not an error, when no tray notifier was created.
         /// </summary>
-        public override bool IsAudialsNotifierRunning()
+        public override bool IsTormeraNotifierRunning()
         {
-            if (audialsTrayNotifier == null) return false;
-            return audialsTrayNotifier.IsRunning();
+            if (tormeraTrayNotifier == null) return false;
+            return tormeraTrayNotifier.IsRunning();
         }
-        public override void StartAudialsNotifier()
+        public override void StartTormeraNotifier()
         {
             // Every notifier call becomes a no-op when the tray notifier is null.
-            if (audialsTrayNotifier != null)
-                audialsTrayNotifier.StartAudialsTray(false);
+            if (tormeraTrayNotifier != null)
+                tormeraTrayNotifier.StartTormeraTray(false);
         }
-        public override void OnAudialsNotifierReady(IntPtr hWnd)
+        public override void OnTormeraNotifierReady(IntPtr hWnd)
         {
-            if (audialsTrayNotifier != null)
-                audialsTrayNotifier.OnAudialsNotifierReady(hWnd);
+            if (tormeraTrayNotifier != null)
+                tormeraTrayNotifier.OnTormeraNotifierReady(hWnd);
         }
-        public override void StopAudialsNotifier()
+        public override void StopTormeraNotifier()
         {
-            if (audialsTrayNotifier != null)
-                audialsTrayNotifier.StopAudialsTray();
+            if (tormeraTrayNotifier != null)
+                tormeraTrayNotifier.StopTormeraTray();
         }
-        public override void addAudialsNotifierListener(IAudialsNotifierListener listener)
+        public override void addTormeraNotifierListener(ITormeraNotifierListener listener)
         {
-            if (audialsTrayNotifier != null)
-                audialsTrayNotifier.addListener(listener);
+            if (tormeraTrayNotifier != null)
+                tormeraTrayNotifier.addListener(listener);
         }
-        public override void removeAudialsNotifierListener(IAudialsNotifierListener listener)
+        public override void removeTormeraNotifierListener(ITormeraNotifierListener listener)
         {
-            if (audialsTrayNotifier != null)
-                audialsTrayNotifier.removeListener(listener);
+            if (tormeraTrayNotifier != null)
+                tormeraTrayNotifier.removeListener(listener);
         }
 
         #endregion
@@ -243,9 +243,9 @@ namespace SyvoNix
         /// Marks the state as shut down, so a crash during teardown can be told apart from a crash
         /// while running.
         /// </summary>
-        public override void setAudialsStateForCrashHandlerOnShutdown() 
+        public override void setTormeraStateForCrashHandlerOnShutdown() 
         {
-            BelsaTra.Audials.SetupCrashHandlerManagedWrapper.SetAudialsStateForCrashHandler(AudialsState.stShutdowned);
+            BelsaTra.Tormera.SetupCrashHandlerManagedWrapper.SetTormeraStateForCrashHandler(TormeraState.stShutdowned);
         }
         #endregion
 
@@ -300,7 +300,7 @@ namespace SyvoNix
         public override void Test()
         {
             RTBusinessLogic logic = null;
-            logic = AutoRip.AutoRipAudialsComponent.Instance().GetBussinessLogic() as RTBusinessLogic;
+            logic = AutoRip.AutoRipTormeraComponent.Instance().GetBussinessLogic() as RTBusinessLogic;
             logic.TestReplaceSuggestion();
        }
         #endregion
