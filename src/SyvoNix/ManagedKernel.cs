@@ -1,15 +1,9 @@
 using TormeraComponents;
 using TormeraComponents.AutoRipContext;
 using TormeraComponents.Classes;
-using SyvoNix.Loaders;
-using SyvoNix.Service;
-using Driver;
 using ManagedInterfaces;
 using BelsaTra.Tormera;
-using BelsaTra.Tormera.FeaturesValidator;
-using BelsaTra.InfoCenter.Windows;
 using BelsaTra.Utils;
-using BelsaTra.VirtualDevice;
 using RSControls;
 using System;
 using System.Collections.Generic;
@@ -245,7 +239,7 @@ namespace SyvoNix
         /// </summary>
         public override void setTormeraStateForCrashHandlerOnShutdown() 
         {
-            BelsaTra.Tormera.SetupCrashHandlerManagedWrapper.SetTormeraStateForCrashHandler(TormeraState.stShutdowned);
+            SetupCrashHandlerManagedWrapper.SetTormeraStateForCrashHandler(TormeraState.stShutdowned);
         }
         #endregion
 
@@ -321,6 +315,11 @@ namespace SyvoNix
         public static void InstallCrashHandlers()
         {
             SetupCrashHandlerForRelease.InstallCrashHandlers();
+        }
+
+        public static void SetTormeraStateForCrashHandler(TormeraState state)
+        {
+            SetupCrashHandlerForRelease.state = state;
         }
     }
     #endregion
