@@ -34,16 +34,16 @@ internal static class Program
     {
         TormeraManagerImpl* manager = (TormeraManagerImpl*)Marshal.AllocHGlobal(sizeof(TormeraManagerImpl));
         *manager = default;
-        Module1.ManagedKernelRoot_Construct((GcRootManagedKernel*)((byte*)manager + 200));
-        Module1.MainWndRoot_Construct((GcRootMainWnd*)((byte*)manager + 204));
+        GcRootManagedKernel* kernelRoot = Module1.ManagedKernelRoot_Construct((GcRootManagedKernel*)((byte*)manager + 200));
+        GcRootMainWnd* mainWndRoot = Module1.MainWndRoot_Construct((GcRootMainWnd*)((byte*)manager + 204));
         Module1.s_manager = manager;
         Module1.RegisterStaticCleanup();
 
         ManagedKernel kernel = new ManagedKernel(manager);
-        Module1.ManagedKernelRoot_Assign((GcRootManagedKernel*)((byte*)manager + 200), kernel);
+        Module1.ManagedKernelRoot_Assign(kernelRoot, kernel);
         MainWnd mainWnd = new MainWnd();
         kernel.tormeraWpfWindow = mainWnd;
-        Module1.MainWndRoot_Assign((GcRootMainWnd*)((byte*)manager + 204), mainWnd);
+        Module1.MainWndRoot_Assign(mainWndRoot, mainWnd);
         *(IntPtr*)((byte*)manager + 208) = mainWnd.Handle;
 
         kernel.SetMainEnteredTime(DateTime.Now, Environment.TickCount);
