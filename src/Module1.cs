@@ -906,8 +906,9 @@ internal partial class Module1
         }
         try
         {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(string.Concat("SELECT * FROM ", wmiObject));
-            using (ManagementObjectCollection.ManagementObjectEnumerator enumerator = searcher.Get().GetEnumerator())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(string.Concat("SELECT * FROM ", wmiObject)))
+            using (ManagementObjectCollection results = searcher.Get())
+            using (ManagementObjectCollection.ManagementObjectEnumerator enumerator = results.GetEnumerator())
             {
                 // Only the first instance returned is read. With no instances, the result is
                 // "N/A".
