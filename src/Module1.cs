@@ -203,8 +203,7 @@ internal partial class Module1
 
     internal static TormeraComponents.IRSSplashScreen GetSplashScreen()
     {
-        TormeraComponents.IRSSplashScreen splashScreen = TormeraComponents.Utils.SplashScreenHelper.Instance;
-        return splashScreen;
+        return TormeraComponents.Utils.SplashScreenHelper.Instance;
     }
 
     internal static unsafe void Manager_SetSplashSubText(TormeraManagerImpl* manager, ATL.CStringW* subText)
@@ -685,8 +684,7 @@ internal partial class Module1
         *(std.SharedPtrListNode**)val = null;
         *(int*)((byte*)val + 4) = 0;
         // The list starts with one sentinel node whose links are null, and the count stays 0.
-        std.SharedPtrListNode* head = BuyListNode(val, null, null);
-        *(std.SharedPtrListNode**)val = head;
+        *(std.SharedPtrListNode**)val = BuyListNode(val, null, null);
         return val;
     }
 
@@ -889,10 +887,7 @@ internal partial class Module1
         *(int*)((byte*)info + 4) = (int)(process.VirtualMemorySize64 / 1024L);
         *(int*)((byte*)info + 16) = process.Threads.Count;
         *(int*)((byte*)info + 20) = process.HandleCount;
-        if (process != null)
-        {
-            process.Dispose();
-        }
+        process.Dispose();
     }
 
     internal static string QueryWmiProperty(string wmiObject, string propertyName)
@@ -914,7 +909,7 @@ internal partial class Module1
                 // "N/A".
                 if (enumerator.MoveNext())
                 {
-                    ManagementObject managementObject = (ManagementObject)enumerator.Current;
+                    ManagementBaseObject managementObject = enumerator.Current;
                     // An unknown property name or a null property value throws here. That failure,
                     // and any other WMI failure, lands in the catch, is logged, and yields "N/A".
                     return managementObject[propertyName].ToString();
@@ -936,8 +931,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool Config_IsSet(ATL.CStringW* key)
     {
-        bool isSet = BelsaTra.BaseServicesNet.Config.Instance.Is(new string(CStringGetString((ATL.CSimpleStringW*)key)));
-        return isSet;
+        return BelsaTra.BaseServicesNet.Config.Instance.Is(new string(CStringGetString((ATL.CSimpleStringW*)key)));
     }
 
     internal static unsafe PostDllMain* PostDllMain_Construct(PostDllMain* postDllMain)

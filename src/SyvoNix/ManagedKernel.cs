@@ -138,14 +138,12 @@ namespace SyvoNix
         {
             // Returns the address of a field inside the manager object, so the pointer is only
             // valid while that manager is alive.
-            CSkinParsersManager* pSPManager =  &(GetTormeraManager()->m_SPManager);
-            return pSPManager;
+            return &(GetTormeraManager()->m_SPManager);
         }
 
         private unsafe TormeraManagerImpl* GetTormeraManager()
         {
-            TormeraManagerImpl* pTormeraManager = tormeraInterfacesImpl.m_pTormeraManagerImpl;
-            return pTormeraManager;
+            return tormeraInterfacesImpl.m_pTormeraManagerImpl;
         }
 
         /// <summary>
@@ -162,16 +160,14 @@ namespace SyvoNix
 
         public override List<SkinFrameStrings> getAvailableSkinList()
         {
-            var skinList = TormeraView.Instance.getAvailableSkinList();
-            return skinList;
+            return TormeraView.Instance.getAvailableSkinList();
         }
 
         public override List<ZoomFactorStrings> getZoomFactorList()
         {
             // Callers must handle null, which comes back whenever there is no WPF window.
             if (tormeraWpfWindow == null) return null;
-            var factorList = tormeraWpfWindow.getZoomFactorList();
-            return factorList;
+            return tormeraWpfWindow.getZoomFactorList();
         }
 
         public override ITormeraInterfaces GetTormeraInterfaces()
@@ -293,8 +289,7 @@ namespace SyvoNix
 
         public override void Test()
         {
-            RTBusinessLogic logic = null;
-            logic = AutoRip.AutoRipTormeraComponent.Instance().GetBussinessLogic() as RTBusinessLogic;
+            RTBusinessLogic logic = AutoRip.AutoRipTormeraComponent.Instance().GetBussinessLogic() as RTBusinessLogic;
             logic.TestReplaceSuggestion();
        }
         #endregion
