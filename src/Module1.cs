@@ -870,12 +870,12 @@ internal partial class Module1
         return *(int*)((byte*)info + 4);
     }
 
-    internal static unsafe int ProcessInfo_GetThirdCounter(ManagedUtilLib.ProcessInfo* info)
+    internal static unsafe int ProcessInfo_GetWorkingSetKb(ManagedUtilLib.ProcessInfo* info)
     {
         return *(int*)((byte*)info + 8);
     }
 
-    internal static unsafe int ProcessInfo_GetFourthCounter(ManagedUtilLib.ProcessInfo* info)
+    internal static unsafe int ProcessInfo_GetPeakWorkingSetKb(ManagedUtilLib.ProcessInfo* info)
     {
         return *(int*)((byte*)info + 12);
     }

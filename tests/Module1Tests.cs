@@ -373,8 +373,8 @@ public unsafe class Module1Tests
         Module1.ProcessInfo_Construct(info);
         Assert.True(Module1.ProcessInfo_GetVirtualMemoryKb(info) > 0);
         Assert.True(Module1.ProcessInfo_GetPrivateMemoryKb(info) >= 0);
-        Assert.True(Module1.ProcessInfo_GetThirdCounter(info) > 0);
-        Assert.True(Module1.ProcessInfo_GetFourthCounter(info) >= Module1.ProcessInfo_GetThirdCounter(info));
+        Assert.True(Module1.ProcessInfo_GetWorkingSetKb(info) > 0);
+        Assert.True(Module1.ProcessInfo_GetPeakWorkingSetKb(info) >= Module1.ProcessInfo_GetWorkingSetKb(info));
         Assert.True(*(int*)((byte*)info + 16) > 0);
     }
 
