@@ -24,7 +24,7 @@ namespace SyvoNix
         /// Static, so it covers every kernel instance in the process, and the failure statistic is
         /// sent at most once.
         /// </summary>
-        private static bool certificateValidationFailedStatistiscSend = false;
+        private static bool certificateValidationFailedStatisticSent = false;
 
         #region Managed stuff
         TormeraInterfaces tormeraInterfacesImpl = null;
